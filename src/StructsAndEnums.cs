@@ -26,4 +26,13 @@ namespace Valritra
         Backup,
         List
     }
+
+    /// <summary>
+    /// Kind of a log line; Debug lines are marked as such in the log file
+    /// </summary>
+    enum LogMessageType
+    {
+        Normal,
+        Debug
+    }
 }

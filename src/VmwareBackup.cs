@@ -167,7 +167,7 @@ namespace Valritra
                         destinationPath = AppendDirectorySeparator(destinationPath);
                         // Example: "D:\Backup\" with machine "web01" and file "web01.vmx" gives
                         // "D:\Backup\web01\web01.vmx".
-                        string localPath = destinationPath + vmName + "\\" + filename;
+                        string localPath = destinationPath + vmName + Path.DirectorySeparatorChar + filename;
                         Logging.LogMessage("Local destination path is \"" + localPath + "\"", LogMessageType.Normal);
 
                         // Runs before the folder is created, so creation already uses the
@@ -297,9 +297,9 @@ namespace Valritra
 
                         Logging.LogMessage("Downloading file, user's download path is \"" + destinationPath + "\"", LogMessageType.Normal);
                         destinationPath = AppendDirectorySeparator(destinationPath);
-                        string localPath = destinationPath + vmName + "\\" + filename;
+                        string localPath = destinationPath + vmName + Path.DirectorySeparatorChar + filename;
                         if (configDatastore != "" && datastore != "" && datastore != configDatastore)
-                            localPath = destinationPath + vmName + "\\" + Utilities.ReplaceFileSystemInvalidChards(datastore) + " - " + filename;
+                            localPath = destinationPath + vmName + Path.DirectorySeparatorChar + Utilities.ReplaceFileSystemInvalidChards(datastore) + " - " + filename;
                         Logging.LogMessage("Local destination path is \"" + localPath + "\"", LogMessageType.Normal);
 
                         // Unlike the configuration pass, an exception here is not caught locally
@@ -368,6 +368,8 @@ namespace Valritra
                     if (errorMessage != "" || Logging.Status == ApplicationStatus.Failure)
                     {
                         Logging.LogMessage("Error detected!", LogMessageType.Normal);
+                        if (errorMessage != "")
+                            Logging.SetFailureStatus(errorMessage);
                     }
                     else
                     {
@@ -562,6 +564,24 @@ namespace Valritra
 
                 Console.WriteLine("ESX_OP_LIST");
                 VmwareAccess.GetVirtualMachineListFromHost(service);
+                if (VirtualMachineInfo.VirtualMachineNames != null)
+                {
+                    foreach (string vmName in VirtualMachineInfo.VirtualMachineNames)
+                    {
+                        // With -detailed: "name|on|disk|size|disk|size..."
+                        string line = vmName;
+                        VirtualMachineBasicInfo info = null;
+                        if (CommandLine.Parameters.GetDetailedVMInfo && VirtualMachineInfo.VirtualMachineBasicInfos != null)
+                            info = VirtualMachineInfo.VirtualMachineBasicInfos.Find(basicInfo => basicInfo.Name == vmName);
+                        if (info != null)
+                        {
+                            line += info.IsOn ? "|on" : "|off";
+                            for (int i = 0; i < info.DiskNames.Count; i++)
+                                line += "|" + info.DiskNames[i] + "|" + info.DiskSizes[i];
+                        }
+                        Console.WriteLine(line);
+                    }
+                }
                 Logging.LogMessage("Virtual machine listing operations are now complete.", LogMessageType.Normal);
 
                 Console.WriteLine("ESX_OP_DISC");
