@@ -42,21 +42,16 @@ app.Use(async (context, next) =>
 
 app.MapGet("/folder/{**path}", (string path, string dsName) =>
 {
-    string datastores = root + Path.DirectorySeparatorChar;
     if (string.IsNullOrEmpty(dsName))
-    {
-        if (!string.IsNullOrEmpty(path))
-            return Results.NotFound();
-        return Listing(root, dsName, datastores);
-    }
+        return string.IsNullOrEmpty(path) ? Listing(root, null) : Results.NotFound();
 
     string full = Path.GetFullPath(Path.Combine(root, dsName, path ?? ""));
-    if (!full.StartsWith(datastores))
+    if (!full.StartsWith(root + Path.DirectorySeparatorChar))
         return Results.NotFound();
     if (File.Exists(full))
         return Results.File(full, "application/octet-stream");
     if (Directory.Exists(full))
-        return Listing(full, dsName, Path.Combine(root, dsName) + Path.DirectorySeparatorChar);
+        return Listing(full, dsName);
     return Results.NotFound();
 });
 
@@ -65,7 +60,7 @@ return 0;
 
 // Header line, then one row per entry in name order; a folder's name ends in '/' and its size is '-'.
 // Without a datastore the entries are the datastores themselves.
-static IResult Listing(string folder, string dsName, string prefix)
+IResult Listing(string folder, string dsName)
 {
     StringBuilder html = new StringBuilder();
     html.Append("<html><head><title>Datastore browser</title></head><body><table>\n");
@@ -76,7 +71,7 @@ static IResult Listing(string folder, string dsName, string prefix)
         string name = Path.GetFileName(entry);
         string href = string.IsNullOrEmpty(dsName)
             ? "/folder?dcPath=ha-datacenter&amp;dsName=" + Uri.EscapeDataString(name)
-            : "/folder/" + string.Join("/", entry.Substring(prefix.Length).Split(Path.DirectorySeparatorChar).Select(Uri.EscapeDataString))
+            : "/folder/" + string.Join("/", Path.GetRelativePath(Path.Combine(root, dsName), entry).Split(Path.DirectorySeparatorChar).Select(Uri.EscapeDataString))
                 + "?dcPath=ha-datacenter&amp;dsName=" + Uri.EscapeDataString(dsName);
         string date = File.GetLastWriteTime(entry).ToString("dd-MMM-yyyy HH:mm", CultureInfo.InvariantCulture);
         string size = isFolder ? "-" : new FileInfo(entry).Length.ToString();
