@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Sockets;
-using System.Reflection;
 using Valritra;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -76,13 +75,18 @@ namespace Valritra.Tests
         }
 
         /// <summary>
-        /// Runs the program as its users do; returns the exit code and the console output.
+        /// Runs the program as its users do, against this host; returns the exit code and the
+        /// console output.
         /// </summary>
         public (int ExitCode, string Output) Run(string command, params string[] flags)
         {
             VirtualMachineInfo.VirtualMachineNames = null;
             VirtualMachineInfo.VirtualMachineBasicInfos = null;
-            string[] args = new[] { command, "-host", Host, "-user", "root", "-password", "secret" }.Concat(flags).ToArray();
+            return RunProgram(new[] { command, "-host", Host, "-user", "root", "-password", "secret" }.Concat(flags).ToArray());
+        }
+
+        public static (int ExitCode, string Output) RunProgram(string[] args)
+        {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(TextWriter.Synchronized(output));

@@ -16,19 +16,10 @@ namespace Valritra.Tests
         [InlineData("backup -host h -user u -vm a")]
         public void ABadCommandLinePrintsTheUsageAndFails(string commandLine)
         {
-            string[] args = commandLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Assert.Equal((int)ApplicationStatus.Failure, (int)typeof(CommandLine).Assembly.EntryPoint.Invoke(null, new object[] { args }));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.StartsWith("Usage:", output.ToString());
+            var (exitCode, output) = HostFixture.RunProgram(commandLine.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+
+            Assert.Equal((int)ApplicationStatus.Failure, exitCode);
+            Assert.StartsWith("Usage:", output);
         }
 
         [Fact]
