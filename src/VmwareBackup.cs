@@ -37,6 +37,11 @@ namespace Valritra
         /// </summary>
         internal static bool Backup()
         {
+            VimService service = null;
+            // Id of the machine whose snapshot may still exist; -1 means none. This lets the
+            // cleanup after the loop, or after an exception, remove it when the loop exits early.
+            int snapshotVmId = -1;
+            Impersonation impersonation = null;
             try
             {
                 InitializeRun();
@@ -54,7 +59,7 @@ namespace Valritra
                 Console.WriteLine("ESX_OP_CONN|" + CommandLine.Parameters.VMwareHostname);
                 Logging.LogMessage("Connecting to VMware's web service", LogMessageType.Normal);
                 string connectionInfo;
-                VimService service = VmwareAccess.Connect(url, username, password, out connectionInfo);
+                service = VmwareAccess.Connect(url, username, password, out connectionInfo);
                 Logging.LogMessage("Connected!", LogMessageType.Normal);
                 Console.WriteLine("ESX_OP_CNOK|" + connectionInfo);
 
@@ -63,15 +68,11 @@ namespace Valritra
                 Logging.LogMessage("There are " + vmCount + " virtual machines to back up.", LogMessageType.Normal);
 
                 int vmIndex = 0;
-                // Id of the machine whose snapshot may still exist; -1 means none. This lets the
-                // cleanup after the loop remove it when the loop exits early.
-                int snapshotVmId = -1;
                 bool downloadFailed = false;
                 bool destinationFailed = false;
                 // Impersonation and the share login happen once per run, just before the first
                 // file download, and stay in effect until after the last machine.
                 bool destinationPrepared = false;
-                Impersonation impersonation = null;
 
                 foreach (string vmName in virtualMachineNames)
                 {
@@ -402,6 +403,29 @@ namespace Valritra
 
                 Logging.SetFailureStatus(message);
                 Console.WriteLine("ESX_OP_EXCE|" + message);
+
+                // The impersonation, the snapshot and the session are released as after the loop.
+                try
+                {
+                    if (impersonation != null)
+                        impersonation.Dispose();
+                }
+                catch
+                {
+                }
+                if (snapshotVmId > 0)
+                {
+                    Console.WriteLine("ESX_OP_RESN");
+                    VmwareAccess.RemoveAllSnapshots(service, snapshotVmId);
+                }
+                try
+                {
+                    if (service != null)
+                        VmwareAccess.Disconnect(service);
+                }
+                catch
+                {
+                }
                 return false;
             }
         }

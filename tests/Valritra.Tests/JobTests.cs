@@ -152,6 +152,16 @@ namespace Valritra.Tests
         }
 
         [Fact]
+        public void AShareLoginThatCannotRunStopsTheBackupAndRemovesItsSnapshot()
+        {
+            var (exitCode, output) = _host.Run("backup", "-vm", "web01", "-destination", _destination, "-snapshot", "-netuser", "u", "-netpassword", "p");
+
+            Assert.Equal((int)ApplicationStatus.Failure, exitCode);
+            Assert.Contains(HostFixture.Lines(output), line => line.StartsWith("ESX_OP_EXCE|"));
+            Assert.Contains("removed correctly", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Valritra.log")));
+        }
+
+        [Fact]
         public void AWrongPasswordFailsAtSignIn()
         {
             var (exitCode, output) = _host.Run("backup", "-vm", "web01", "-destination", _destination, "-password", "wrong");
