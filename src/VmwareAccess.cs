@@ -922,8 +922,10 @@ namespace Valritra
 			PropertyChange[] propchgary = null;
 			PropertyChange propchg = null;
 			int wCnt = 0;
+			// A failed wait ends the loop; it is thrown once the filter is destroyed
+			Exception waitException = null;
 
-			while (!reached) 
+			while (!reached && waitException == null) 
 			{
                 try
                 {
@@ -996,6 +998,7 @@ namespace Valritra
 				catch (Exception ex)
 				{
 					Logging.LogMessage("Exception waiting for status update (1): " + ex.Message, 0);
+					waitException = ex;
 				}
 				
 				try
@@ -1022,6 +1025,10 @@ namespace Valritra
 			catch (Exception ex)
 			{
 				Logging.LogMessage("Exception destroying property filter: " + ex.Message, 0);
+			}
+			if (waitException != null)
+			{
+				throw waitException;
 			}
 			return filterVals;
 		}
