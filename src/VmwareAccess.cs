@@ -816,6 +816,13 @@ namespace Valritra
 				{
 					var asyncRes = vimService.BeginCreateSnapshot_Task(machineMor, shotName, shotDescription, memory, quiesce, null, null);
 					var task     = vimService.EndCreateSnapshot_Task(asyncRes);
+					object[] result = waitForValues(vimService, task, new string[] {"info.state", "info.error", "info.progress"}, new string[] {"state"}, new Object[][] {new Object[] {TaskInfoState.success, TaskInfoState.error}});
+					if (!result[0].Equals(TaskInfoState.success))
+					{
+						throw new Exception(result[1] != null ? result[1].ToString() : "Undefined error");
+					}
+					Logging.LogMessage("Snapshot created successfully", 0);
+					Console.WriteLine("ESX_OP_SSOK");
 				}
 				catch (Exception ex)
 				{
