@@ -1102,6 +1102,7 @@ namespace Valritra
 						{
 							IAsyncResult asyncRes = vimService.BeginRemoveSnapshot_Task(snap.snapshot, true, true, true, null, null);
 							ManagedObjectReference taskMor = vimService.EndRemoveSnapshot_Task(asyncRes);
+							waitForValues(vimService, taskMor, new string[] {"info.state", "info.error", "info.progress"}, new string[] {"state"}, new Object[][] {new Object[] {TaskInfoState.success, TaskInfoState.error}});
 						}
 						else
 						{
