@@ -47,7 +47,7 @@ namespace Valritra
                 }
 
                 // Download file
-                WebClient client = new WebClient();
+                using WebClient client = new WebClient();
                 client.Credentials = new NetworkCredential(username, password);
                 client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(client_DownloadProgressChanged);
                 client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(client_DownloadFileCompleted);
