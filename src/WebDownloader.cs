@@ -59,7 +59,9 @@ namespace Valritra
                 // Drops any query string for display: "a.vmdk?x=1" gives "a.vmdk".
                 string shortenedFilename = sourceFilename.Split(new string[] { "?" }, StringSplitOptions.None)[0];
 
-                Console.WriteLine("ESX_OP_PERC|" + shortenedFilename + "|0%");
+                // Until this file reports progress, the 3-second line shows it at 0%.
+                _sMessage = "ESX_OP_PERC|" + shortenedFilename + "|0%";
+                Console.WriteLine(_sMessage);
 
                 // The source name travels as user state so the handlers can label progress and
                 // cancel lines.
