@@ -138,6 +138,7 @@ namespace Valritra
 							}
 							catch (Exception ex)
 							{
+								isInvalid = true;
 								Logging.LogMessage("(!) Exception adding virtual machine basic info - \"" + machineName + "\" (" + ex.Message + ")", 0);
 							}
 							if (isInvalid)
