@@ -684,15 +684,15 @@ namespace Valritra
 					if (fileLayout.configFile.Length != 0)
 					{
 						paths.AddRange(fileLayout.configFile);
-					}	
-					Logging.LogMessage("Processing step 1b, manually adding .VMX configuration file", 0);
+						Logging.LogMessage("Processing step 1b, manually adding .VMX configuration file", 0);
 					
-					string cfgFile= fileLayout.configFile[0];
-					int pos      = cfgFile.LastIndexOf(".");
-					//assume that there is always a single .VMX
-					string p = cfgFile.Substring(0, pos) + ".vmx";				
-					paths.Add(p); 
-					Logging.LogMessage("Manually added path is \"" + p + "\"", 2);
+						string cfgFile= fileLayout.configFile[0];
+						int pos      = cfgFile.LastIndexOf(".");
+						//assume that there is always a single .VMX
+						string p = cfgFile.Substring(0, pos) + ".vmx";				
+						paths.Add(p); 
+						Logging.LogMessage("Manually added path is \"" + p + "\"", 2);
+					}
 					
 					Logging.LogMessage("Processing step 2, disks", 0);
 					if (fileLayout.disk != null)
