@@ -1319,7 +1319,7 @@ namespace Valritra
 				Console.WriteLine("ESX_OP_ONER");
 			}
 			Logging.LogMessage("Power on request completed", 2);
-			return true;
+			return result[0].Equals(TaskInfoState.success);
 		}
 		
 		internal static bool StopVirtualMachine(VimService vimService, int machineId)
