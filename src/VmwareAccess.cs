@@ -827,6 +827,7 @@ namespace Valritra
 				}
 				catch (Exception ex)
 				{
+					Console.WriteLine("ESX_OP_SSER");
 					Logging.LogMessage("Exception creating the snapshot (" + ex.Message + "). Snapshot cannot be created (4.x).", 0);
 				}
 			}
