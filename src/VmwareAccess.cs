@@ -1207,12 +1207,12 @@ namespace Valritra
 				{
 					if (!IsSimpleVmPath(otherPath))
 					{
-						string d1, datasto, f1, fu;
-						ParseDatastoreString(serviceUrl, otherPath, otherPaths, out d1, out datasto, out f1, out fu);
-						string other_folder = GetFolderFromVmFileUrl(fu);
+						string otherDatacenter, otherDatastore, otherFilename, otherFileUrl;
+						ParseDatastoreString(serviceUrl, otherPath, otherPaths, out otherDatacenter, out otherDatastore, out otherFilename, out otherFileUrl);
+						string otherFolder = GetFolderFromVmFileUrl(otherFileUrl);
 						//so, for something as: [a] b/c/d we don't know if "b" is a valid datastore (normal be).
-						string urlFormat = "[{0}] {1}/{2}";
-						vmFile = string.Format(urlFormat, datasto, other_folder, vmFile);
+						string pathFormat = "[{0}] {1}/{2}";
+						vmFile = string.Format(pathFormat, otherDatastore, otherFolder, vmFile);
 						break;
 					}
 				}
@@ -1220,13 +1220,13 @@ namespace Valritra
 			int closingBraceIndex = vmFile.IndexOf("]");
 			datastore = vmFile.Substring(1, closingBraceIndex - 1);
 			datacenter = "ha-datacenter";
-			string tmp = vmFile.Substring(closingBraceIndex + 2);
+			string pathInDatastore = vmFile.Substring(closingBraceIndex + 2);
 			int lastSlashIndex = vmFile.LastIndexOf("/");
 			filename = vmFile.Substring(lastSlashIndex + 1);
 			lastSlashIndex = serviceUrl.LastIndexOf("/");
 			string prefix = serviceUrl.Substring(0, lastSlashIndex);
 			string fileUrlFormat = "{0}/folder/{1}?dcPath={2}&dsName={3}";
-			fileUrl = string.Format(fileUrlFormat, prefix, tmp, datacenter, datastore);
+			fileUrl = string.Format(fileUrlFormat, prefix, pathInDatastore, datacenter, datastore);
 		}
 		
 		internal static bool IsSimpleVmPath(string vmPath)
