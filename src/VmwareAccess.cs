@@ -925,11 +925,8 @@ namespace Valritra
 
 			bool reached = false;
 			UpdateSet updateset = null;
-			PropertyFilterUpdate[] filtupary = null;
 			ObjectUpdate[] objupary = null;
 			ObjectUpdate objup = null;
-			PropertyChange[] propchgary = null;
-			PropertyChange propchg = null;
 			int wCnt = 0;
 			// A failed wait ends the loop; it is thrown once the filter is destroyed
 			Exception waitException = null;
@@ -983,7 +980,6 @@ namespace Valritra
 					{
 						objupary = filtup.objectSet;
 						objup = null;
-						propchgary = null;
 						for (int oi=0;oi < objupary.Length;oi++)
 						{
 							objup = objupary[oi];
@@ -996,9 +992,8 @@ namespace Valritra
 							{
 								foreach( PropertyChange pc in objup.changeSet)
 								{
-									propchg = pc;
-									updateValues(endWaitProps, endVals, propchg);
-									updateValues(filterProps, filterVals, propchg);
+									updateValues(endWaitProps, endVals, pc);
+									updateValues(filterProps, filterVals, pc);
 								}
 							}
 						}
