@@ -874,7 +874,7 @@ namespace Valritra
 					try
 					{
 						var asyncRes = vimService.BeginCreateSnapshot_Task(machineMor, shotName, shotDescription, memory, quiesce, null, null);
-						var task     = vimService.EndCreateSnapshot_Task(asyncRes);
+						vimService.EndCreateSnapshot_Task(asyncRes);
 					}
 					catch (Exception ex2)
 					{
@@ -1107,14 +1107,14 @@ namespace Valritra
 							{
 								ManagedObjectReference taskMor = vimService.RemoveSnapshot_Task(snap.snapshot, true, true, true);
 								Logging.LogMessage("Starting snapshot removal: " + snapName, 0);
-								object[] result = waitForValues(vimService, taskMor, new string[] {"info.state", "info.error", "info.progress"}, new string[] {"state"}, new Object[][] {new Object[] {TaskInfoState.success, TaskInfoState.error}});
+								waitForValues(vimService, taskMor, new string[] {"info.state", "info.error", "info.progress"}, new string[] {"state"}, new Object[][] {new Object[] {TaskInfoState.success, TaskInfoState.error}});
 							}
 							catch (Exception ex)
 							{
 								Logging.LogMessage("Exception removing snapshot (with progress) " + snapName + " (" + snapDesc + ") for machine " + machineId + ": " + ex.Message, 0);
 								//lets try with an older way
 								IAsyncResult asyncRes = vimService.BeginRemoveSnapshot_Task(snap.snapshot, true, true, true, null, null);
-								ManagedObjectReference taskMor = vimService.EndRemoveSnapshot_Task(asyncRes);
+								vimService.EndRemoveSnapshot_Task(asyncRes);
 							}
 						}
 						
