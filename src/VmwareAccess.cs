@@ -27,7 +27,7 @@ namespace Valritra
 			rootObj.Value = "ServiceInstance";
 			ServicePointManager.ServerCertificateValidationCallback =	delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) { return true; };		
 			ServiceContent service = vim.RetrieveServiceContent(rootObj);
-			fullversion = service.about.fullName.ToString();
+			fullversion = service.about.fullName;
 			Logging.IsVersion4 = fullversion.Contains("ESXi 4.");
 			Logging.HostVersion = fullversion;
 			if (service.sessionManager != null)
@@ -65,11 +65,10 @@ namespace Valritra
 			{
 				if (vm.propSet[0].name == "name")
 				{
-					string machineName1 = vm.propSet[0].val.ToString();
-					if (machineName1.ToLower() == myMachineNameLowerCase)
+					string foundMachineName = vm.propSet[0].val.ToString();
+					if (foundMachineName.ToLower() == myMachineNameLowerCase)
 					{
-						int machineId = int.Parse(vm.obj.Value);
-						return machineId;
+						return int.Parse(vm.obj.Value);
 					}
 				}
 			}
@@ -513,11 +512,11 @@ namespace Valritra
 						Logging.LogMessage("Found a layout object", 0);
 						List<string> paths = GetVirtualMachinePathsFromLayoutObject(objContent, true);
 						Logging.LogMessage("Found " + paths.Count + " file(s) that are used by the virtual machine", 0);
-						string extenstionToMatch = ".vmdk".ToLower();
+						string extensionToMatch = ".vmdk";
 						foreach (string path in paths)
 						{
 							string pathLower = path.ToLower();
-							if (pathLower.EndsWith(extenstionToMatch))
+							if (pathLower.EndsWith(extensionToMatch))
 							{
 								string snapshotRegexPattern = @"^.*-\d{6}\.vmdk$";
 								bool isSnapshotDisk = System.Text.RegularExpressions.Regex.IsMatch(pathLower, snapshotRegexPattern);
@@ -1237,7 +1236,7 @@ namespace Valritra
 		internal static bool IsVirtualMachineDiskFileButNotFlatFile(string filename)
 		{
 			string filenameLower = filename.ToLower();
-			string endString = ".vmdk".ToLower();
+			string endString = ".vmdk";
 			return filenameLower.EndsWith(endString) && !filenameLower.EndsWith("-flat" + endString);
 		}
 		
