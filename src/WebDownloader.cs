@@ -65,7 +65,7 @@ namespace Valritra
 
                 // The source name travels as user state so the handlers can label progress and
                 // cancel lines.
-                client.DownloadFileAsync(new Uri(url), destinationFile, (object)sourceFilename);
+                client.DownloadFileAsync(new Uri(url), destinationFile, sourceFilename);
                 Logging.LogMessage("Download started.", LogMessageType.Normal);
 
                 int timeCounter = 0;
@@ -107,9 +107,7 @@ namespace Valritra
                 if (LastDownloadException == null && wasAborted == false)
                 {
                     DownloadedDestinationFiles.Add(destinationFile);
-                    FileInfo fi = new FileInfo(destinationFile);
-                    long fileSize = fi.Length;
-                    return fileSize;
+                    return new FileInfo(destinationFile).Length;
                 }
                 else
                 {
